@@ -39,28 +39,30 @@ namespace Keysight.DNSServer
                 unitName = "UXM.INFO";
                 dataBase[uniqueUnitName] = new Dictionary<string, ARecord>();
                 dataBase[unitName] = new Dictionary<string, ARecord>();
-                server = new DnsServer(processRequest);
+                server = new DnsServer();
+                server.QueryReceived += (sender, e) => { e.Response = processRequest(e.Query, e.RemoteEndpoint.Address, e.ProtocolType); return System.Threading.Tasks.Task.CompletedTask; };
                 server.Start();
                 server.ExceptionThrown += onServerExceptionThrown;
             }
         }
-        private void onServerExceptionThrown(object sender, ExceptionEventArgs e)
+        private System.Threading.Tasks.Task onServerExceptionThrown(object sender, ExceptionEventArgs e)
         {
             Console.WriteLine("DnsServerImplementation::onServerExceptionThrown() Unhandled exception {0}", e.Exception);
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public void Stop()
         {
             lock (dataBase)
             {
-                server.Dispose();
+                server.Stop();
                 dataBase.Clear();
             }
         }
         private DnsMessageBase processRequest(DnsMessageBase query, IPAddress clientAddress, ProtocolType protocolType)
         {
             query.IsQuery = false;
-            switch (query.OperationCode)
+            switch ((query as DnsMessage)?.OperationCode ?? OperationCode.Update)
             {
                 case OperationCode.Query:
                     processQuery(query as DnsMessage);
@@ -69,7 +71,7 @@ namespace Keysight.DNSServer
                     processUpdate(query as DnsUpdateMessage);
                     break;
                 default:
-                    Console.WriteLine("DnsServerImplementation::processRequest() Received unknown operation code {0}", query.OperationCode);
+                    Console.WriteLine("DnsServerImplementation::processRequest() Received unknown operation code {0}", (query as DnsMessage).OperationCode);
                     query.ReturnCode = ReturnCode.NotImplemented;
                     break;
             }
@@ -92,7 +94,7 @@ namespace Keysight.DNSServer
                     }
                     else if (q.RecordType == RecordType.Aaaa)
                     {
-                        answer = new AaaaRecord(q.Name, 60, records[hostName].Address);
+                        answer = new AaaaRecord(q.Name, 60, records[hostName].Address.MapToIPv6());
                     }
                     else
                     {
@@ -136,17 +138,18 @@ namespace Keysight.DNSServer
                     ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate addUpdate = up as ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate;
                     if (zone.ContainsKey(addUpdate.Name.ToUpper()))
                     {
-                        updateMsg.ReturnCode = ReturnCode.YxRRSet;
+                        updateMsg.ReturnCode = ReturnCode.YXRRSet;
                         return;
                     }
                     else
                         zone[addUpdate.Name.ToUpper()] = addUpdate.Record as ARecord;
+                    OnUpdatedDNS?.Invoke(addUpdate.Name.ToString(false), (addUpdate.Record as ARecord)?.Address.ToString());
                 }
-                else if (up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate)
+                else if (up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate || up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteAllRecordsUpdate)
                 {
                     ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate deleteUpdate =
                         up as ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate;
-                    zone.Remove(deleteUpdate.Name.ToUpper());
+                    zone.Remove(up.Name.ToUpper());
                 }
                 else
                 {
@@ -163,9 +166,17 @@ namespace Keysight.DNSServer
         {
             lock (dataBase)
             {
-                server.Dispose();
+                server.Stop();
                 dataBase.Clear();
             }
+        }
+    }
+
+    static class DomainNameExtensions
+    {
+        public static String ToUpper(this ARSoft.Tools.Net.DomainName name)
+        {
+            return name.ToString(false).ToUpper();
         }
     }
 }
