@@ -147,8 +147,6 @@ namespace Keysight.DNSServer
                 }
                 else if (up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate || up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteAllRecordsUpdate)
                 {
-                    ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate deleteUpdate =
-                        up as ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate;
                     zone.Remove(up.Name.ToUpper());
                 }
                 else
