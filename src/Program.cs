@@ -123,17 +123,17 @@ namespace Keysight.DNSServer
                 updateMsg.ReturnCode = ReturnCode.FormatError;
                 return;
             }
-            if (!dataBase.ContainsKey(updateMsg.ZoneName.ToUpper()))
-            {
-                updateMsg.ReturnCode = ReturnCode.NotZone;
-                return;
-            }
             lock (dataBase)
             {
+                if (!dataBase.ContainsKey(updateMsg.ZoneName.ToUpper()))
+                {
+                    updateMsg.ReturnCode = ReturnCode.NotZone;
+                    return;
+                }
                 Dictionary<String, ARecord> zone = dataBase[updateMsg.ZoneName.ToUpper()];
 
-                UpdateBase up = updateMsg.Updates[0];
-                if (up is ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate)
+                UpdateBase up = updateMsg.Updates.FirstOrDefault();
+                if ((up as ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate)?.Record is ARecord)
                 {
                     ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate addUpdate = up as ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate;
                     if (zone.ContainsKey(addUpdate.Name.ToUpper()))

@@ -91,6 +91,7 @@ namespace Keysight.DNSServer.Tests
             add("uxm.info", "host1.uxm.info", "10.1.2.3");
             Assert.Equal(ReturnCode.YXRRSet, add("uxm.info", "host1.uxm.info", "10.1.2.3"));
             Assert.Equal(ReturnCode.NotZone, add("example.com", "host1.example.com", "10.1.2.3"));
+            Assert.Equal(ReturnCode.NotImplemented, send("uxm.info", new AddRecordUpdate(new AaaaRecord(DomainName.Parse("host6.uxm.info"), 60, IPAddress.IPv6Loopback))));
             Assert.Equal(ReturnCode.NxDomain, resolve("nope.uxm.info"));
             Assert.Equal(ReturnCode.NxDomain, resolve("www.example.org"));
             Assert.Equal(ReturnCode.NotImplemented, resolve("host1.uxm.info", RecordType.Mx));
