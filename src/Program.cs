@@ -133,9 +133,9 @@ namespace Keysight.DNSServer
                 Dictionary<String, ARecord> zone = dataBase[updateMsg.ZoneName.ToUpper()];
 
                 UpdateBase up = updateMsg.Updates.FirstOrDefault();
-                if ((up as ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate)?.Record is ARecord)
+                if ((up as AddRecordUpdate)?.Record is ARecord)
                 {
-                    ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate addUpdate = up as ARSoft.Tools.Net.Dns.DynamicUpdate.AddRecordUpdate;
+                    AddRecordUpdate addUpdate = up as AddRecordUpdate;
                     if (zone.ContainsKey(addUpdate.Name.ToUpper()))
                     {
                         updateMsg.ReturnCode = ReturnCode.YXRRSet;
@@ -145,7 +145,7 @@ namespace Keysight.DNSServer
                         zone[addUpdate.Name.ToUpper()] = addUpdate.Record as ARecord;
                     OnUpdatedDNS?.Invoke(addUpdate.Name.ToString(false), (addUpdate.Record as ARecord)?.Address.ToString());
                 }
-                else if (up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteRecordUpdate || up is ARSoft.Tools.Net.Dns.DynamicUpdate.DeleteAllRecordsUpdate)
+                else if (up is DeleteRecordUpdate || up is DeleteAllRecordsUpdate)
                 {
                     zone.Remove(up.Name.ToUpper());
                 }
