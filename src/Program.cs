@@ -143,7 +143,7 @@ namespace Keysight.DNSServer
                     }
                     else
                         zone[addUpdate.Name.ToUpper()] = addUpdate.Record as ARecord;
-                    OnUpdatedDNS?.Invoke(addUpdate.Name.ToString(false), (addUpdate.Record as ARecord)?.Address.ToString());
+                    OnUpdatedDNS?.Invoke(addUpdate.Name.ToString(false), (addUpdate.Record as ARecord).Address.ToString());
                 }
                 else if (up is DeleteRecordUpdate || up is DeleteAllRecordsUpdate)
                 {
